@@ -10,6 +10,7 @@ using System.Text.RegularExpressions;
 using Cliver;
 using System.IO;
 using System.Net;
+using HtmlDocument = HtmlAgilityPack.HtmlDocument;
 
 namespace TELVENOR.Engine
 {
