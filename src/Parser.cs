@@ -491,7 +491,7 @@ namespace TELVENOR.Engine
 
                                 // Each entry is the anchor text followed by the resolved address
                                 // on the next line.
-                                sb.Append(mm.Value.Split('>')[1].Split('<')[0] + "\r\n" + resultUrl);
+                                sb.Append(mm.Value.Split('>')[1].Split('<')[0] + "\r\n" + resultUrl + "\r\n");
                                 ll.Add(s1);
                             }
                         }
