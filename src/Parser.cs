@@ -485,6 +485,7 @@ namespace TELVENOR.Engine
 
                               
                                var resultUrl = response.ResponseUri.ToString();
+                                response.Close();
 
 
 
