@@ -24,9 +24,9 @@ namespace TELVENOR.Engine
                     // Each table starts without a pending label, so a label never pairs with a
                     // cell of a later table.
                     field = "";
-                    if (table.SelectNodes("tr") != null)
+                    if (table.SelectNodes("tr|thead/tr|tbody/tr|tfoot/tr") != null)
                     {
-                        foreach (HtmlNode row in table.SelectNodes("tr"))
+                        foreach (HtmlNode row in table.SelectNodes("tr|thead/tr|tbody/tr|tfoot/tr"))
                         {
                             if(row.SelectNodes("th|td") != null)
                             {

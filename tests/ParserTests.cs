@@ -160,8 +160,9 @@ namespace TELVENOR.Engine.Tests
         {
             var doc = new HtmlDocument();
             doc.LoadHtml("<table><tr><td>Beds</td><td></td><td>3</td></tr><tr><td>Total living area in square feet</td><td>1800</td></tr></table>"
-                + "<table><tr><td>Baths</td></tr></table><table><tr><td>2</td></tr></table>");
-            Assert.Equal(new[] { "Beds = 3" }, Rows(TableParser.GetTablesValuesFromHTMLDocHorizontal(doc)));
+                + "<table><tr><td>Baths</td></tr></table><table><tr><td>2</td></tr></table>"
+                + "<table><thead><tr><th>Year</th><th>1999</th></tr></thead><tbody><tr><td>Lot</td><td>0.2</td></tr></tbody></table>");
+            Assert.Equal(new[] { "Beds = 3", "Year = 1999", "Lot = 0.2" }, Rows(TableParser.GetTablesValuesFromHTMLDocHorizontal(doc)));
 
             doc.LoadHtml("<p>No tables</p>");
             Assert.Empty(Rows(TableParser.GetTablesValuesFromHTMLDocHorizontal(doc)));
