@@ -144,15 +144,15 @@ namespace TELVENOR.Engine
 
                
 
+                // The src= and url( prefixes can be captured as part of the scheme or path, so
+                // they are removed from the address before it is checked and stored.
+                s1 = s1.Replace("src=\"", "");
+                s1 = s1.Replace("src='", "");
+                s1 = s1.Replace("url(","");
                 if (ll.Contains(s1))
                     continue;
                 else
                 {
-                    // The src= and url( prefixes can be captured as part of the scheme or path, so
-                    // they are removed from the address before it is stored.
-                    s1 = s1.Replace("src=\"", "");
-                    s1 = s1.Replace("src='", "");
-                    s1 = s1.Replace("url(","");
                     values.Rows.Add("img", s1);
                     ll.Add(s1);
                 }
