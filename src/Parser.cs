@@ -282,8 +282,7 @@ namespace TELVENOR.Engine
 
         public DataTable GetHorizontalTables(string DocumentText, string domain, HtmlDocument ad)
         {
-            var values = TableParser.GetTablesValuesFromHTMLDocHorizontal(ad);
-            return values;
+            return TableParser.GetTablesValuesFromHTMLDocHorizontal(ad);
         }
 
         /// <summary>
@@ -307,8 +306,7 @@ namespace TELVENOR.Engine
                     newtn.Tag = "{";
                     foreach (JToken aa in (JToken)a)
                     {
-                        var bb = aa;
-                        newtn.Nodes.Add(newNode("{}", bb.Value<object>(), path, tbl));
+                        newtn.Nodes.Add(newNode("{}", aa.Value<object>(), path, tbl));
 
                     }
 
@@ -335,8 +333,7 @@ namespace TELVENOR.Engine
                 case "JArray":
                     foreach (JToken aa in (JToken)a)
                     {
-                        var bb = aa;
-                        newtn.Nodes.Add(newNode("[]", bb.Value<object>(), path, tbl));
+                        newtn.Nodes.Add(newNode("[]", aa.Value<object>(), path, tbl));
 
                     }
 
@@ -373,17 +370,13 @@ namespace TELVENOR.Engine
             var mn = Regex.Match(v, ff);
             if (mn.Groups[1].Captures.Count > 0)
             {
-                var dd = DateTime.Now;
-                dd = dd.AddDays(-int.Parse(mn.Groups[1].Captures[0].Value));
-                return dd.ToString("yyyy-MM-dd HH:mm:ss");
+                return DateTime.Now.AddDays(-int.Parse(mn.Groups[1].Captures[0].Value)).ToString("yyyy-MM-dd HH:mm:ss");
             }
             DateTimeRoutines.ParsedDateTime dt;
             if (DateTimeRoutines.TryParseDate(v, DateTimeRoutines.DateTimeFormat.USA_DATE, out dt))
             {
 
-                var dd = dt.DateTime;
-
-                return dd.ToString("yyyy-MM-dd HH:mm:ss");
+                return dt.DateTime.ToString("yyyy-MM-dd HH:mm:ss");
 
 
 
@@ -623,8 +616,7 @@ namespace TELVENOR.Engine
         /// </summary>
         private static string HashString(string s)
         {
-            string output = Regex.Replace(s.ToLower(), "[^a-z0-9]", "");
-            return output;
+            return Regex.Replace(s.ToLower(), "[^a-z0-9]", "");
         }
 
         public void ResolveKnownFormulas(DataTable tblFields, string DocumentText, string domain)
@@ -821,10 +813,7 @@ namespace TELVENOR.Engine
                                 {
 
 
-                                    RegexOptions options = RegexOptions.None;
-
-                                    options |= RegexOptions.IgnoreCase;
-                                    options |= RegexOptions.Multiline;
+                                    var options = RegexOptions.IgnoreCase | RegexOptions.Multiline;
                                     Regex regex = null;
                                     var txt = res["Value"].ToString();
                                     var b = false;
@@ -854,10 +843,7 @@ namespace TELVENOR.Engine
 
                             case "regexp":
 
-                                RegexOptions options1 = RegexOptions.None;
-
-                                options1 |= RegexOptions.IgnoreCase;
-                                options1 |= RegexOptions.Multiline;
+                                var options1 = RegexOptions.IgnoreCase | RegexOptions.Multiline;
 
 
                                 Regex regex1 = null;
