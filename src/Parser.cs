@@ -636,40 +636,40 @@ namespace TELVENOR.Engine
                 var rule = r["Formula"].ToString();
                 if (!string.IsNullOrEmpty(rule))
                 {
-                    var defa = "";
-                    var qq = 0;
+                    var defaultValue = "";
+                    var lineNumber = 0;
                     // A formula is a list of "type: argument" lines applied in order, all
-                    // appending to the same value; qq counts the lines so far.
-                    foreach (var aa in rule.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
+                    // appending to the same value.
+                    foreach (var line in rule.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        qq++;
+                        lineNumber++;
                         // The argument starts two characters after the first ": "; if that
                         // separator is absent IndexOf gives -1 and the argument starts at the
                         // second character.
-                        var bb = aa.Substring(aa.IndexOf(": ") + 2);
-                        var type = aa.Split(':')[0];
+                        var argument = line.Substring(line.IndexOf(": ") + 2);
+                        var type = line.Split(':')[0];
 
                         switch (type)
                         {
 
                             case "default":
-                                defa = bb;
+                                defaultValue = argument;
                                 break;
 
                             // Modules rewrite the value gathered so far, so a module line only has
                             // an effect after the lines that fill the value.
                             case "module":
 
-                                var xx = r["Value"].ToString();
-                                switch (bb)
+                                var collected = r["Value"].ToString();
+                                switch (argument)
                                 {
                                     case "date":
-                                        r["Value"] = GetDate(xx);
+                                        r["Value"] = GetDate(collected);
 
 
                                         break;
                                     case "number":
-                                        r["Value"] = GetNumber(xx);
+                                        r["Value"] = GetNumber(collected);
                                         break;
 
                                 }
@@ -678,7 +678,7 @@ namespace TELVENOR.Engine
                                 break;
 
                             case "xpath":
-                                var results = ad.DocumentNode.SelectNodes(bb);
+                                var results = ad.DocumentNode.SelectNodes(argument);
 
                                 // This continue moves on to the next formula line, not the next
                                 // row.
@@ -717,7 +717,7 @@ namespace TELVENOR.Engine
 
                                 // Single quotes are doubled because DataTable.Select takes a
                                 // filter expression literal.
-                                var drd = ExtructedFields["json"].Select("Field='" + bb.Replace("'", "''") + "'");
+                                var drd = ExtructedFields["json"].Select("Field='" + argument.Replace("'", "''") + "'");
 
                                 if (drd.Count() > 0)
                                 {
@@ -740,7 +740,7 @@ namespace TELVENOR.Engine
 
                             case "formfields":
 
-                                var dr = ExtructedFields["formfields"].Select("Field='" + bb.Replace("'", "''") + "'");
+                                var dr = ExtructedFields["formfields"].Select("Field='" + argument.Replace("'", "''") + "'");
 
                                 if (dr.Count() > 0)
                                 {
@@ -765,7 +765,7 @@ namespace TELVENOR.Engine
 
                             case "tableh":
 
-                                var dr1 = ExtructedFields["tableh"].Select("Field='" + bb.Replace("'", "''") + "'");
+                                var dr1 = ExtructedFields["tableh"].Select("Field='" + argument.Replace("'", "''") + "'");
 
                                 if (dr1.Count() > 0)
                                 {
@@ -786,7 +786,7 @@ namespace TELVENOR.Engine
 
                             case "javascript":
 
-                                var dr2 = ExtructedFields["javascript"].Select("Field='" + bb.Replace("'", "''") + "'");
+                                var dr2 = ExtructedFields["javascript"].Select("Field='" + argument.Replace("'", "''") + "'");
 
                                 if (dr2.Count() > 0)
                                 {
@@ -819,7 +819,7 @@ namespace TELVENOR.Engine
                                     var b = false;
                                     try
                                     {
-                                        regex = new Regex(bb, options);
+                                        regex = new Regex(argument, options);
 
                                         b = regex.IsMatch(txt);
 
@@ -860,7 +860,7 @@ namespace TELVENOR.Engine
 
 
 
-                                if (qq > 1)
+                                if (lineNumber > 1)
                                 {
                                     val = r["Value"].ToString();
                                     r["Value"] = "";
@@ -869,7 +869,7 @@ namespace TELVENOR.Engine
 
                                 try
                                 {
-                                    regex1 = new Regex(bb, options1);
+                                    regex1 = new Regex(argument, options1);
                                     mm = regex1.Matches(val);
                                 }
                                 catch (Exception e)
@@ -907,7 +907,7 @@ namespace TELVENOR.Engine
                     }
                     // The default applies only when every line left the value empty.
                     if (r["Value"] == "")
-                        r["Value"] = defa;
+                        r["Value"] = defaultValue;
 
 
 
