@@ -206,11 +206,11 @@ namespace TELVENOR.Engine
                     // parses is recorded in tblnodes.
                     try
                     {
-                        var tt = JsonConvert.DeserializeObject(s1);
+                        var parsed = JsonConvert.DeserializeObject(s1);
 
                         // Rows are added into values as a side effect of building the tree; the
                         // returned TreeNode is discarded here.
-                        newNode("JSON", tt, "", values);
+                        newNode("JSON", parsed, "", values);
 
                         tblnodes.Rows.Add(s1);
 
@@ -299,8 +299,8 @@ namespace TELVENOR.Engine
                 newtn.Tag = "";
                 return newtn;
             }
-            var tt = a.GetType().Name;
-            switch (tt)
+            var typeName = a.GetType().Name;
+            switch (typeName)
             {
                 case "JObject":
                     newtn.Tag = "{";
@@ -526,9 +526,9 @@ namespace TELVENOR.Engine
 
 
 
-            var tt = dspoject.Tables["FieldsMatch"];
+            var fieldsMatch = dspoject.Tables["FieldsMatch"];
 
-            foreach (DataRow dd in tt.Rows)
+            foreach (DataRow dd in fieldsMatch.Rows)
             {
                 var pagegroup = dd["pagegroup"].ToString();
                 var regex = dd["regexp"].ToString();
@@ -568,12 +568,12 @@ namespace TELVENOR.Engine
             DataTable result = null;
 
 
-            foreach (var tt1 in Projects)
+            foreach (var project in Projects)
             {
 
-                var tt = tt1.Tables["FieldsMatch"];
+                var fieldsMatch = project.Tables["FieldsMatch"];
 
-                foreach (DataRow dd in tt.Rows)
+                foreach (DataRow dd in fieldsMatch.Rows)
                 {
                     var pagegroup = dd["pagegroup"].ToString();
                     var regex = dd["regexp"].ToString();
@@ -581,11 +581,11 @@ namespace TELVENOR.Engine
 
                     if (Regex.IsMatch(url, regex))
                     {
-                        foreach (DataTable dt in tt1.Tables)
+                        foreach (DataTable dt in project.Tables)
                         {
                             if ((dt.TableName == "Fields_" + pagegroup) || (dt.TableName == "Fields" && pagegroup == "Items Page"))
                             {
-                                dspoject = tt1;
+                                dspoject = project;
                                 result = dt;
                                 break;
                             }
