@@ -68,7 +68,7 @@ namespace TELVENOR.Engine
 
 
           
-            var ll = new List<String>();
+            var seen = new List<String>();
             foreach (Match mm in rs)
             {
                 Console.WriteLine(mm.Value);
@@ -92,12 +92,12 @@ namespace TELVENOR.Engine
 
                 // Duplicates are dropped by the built address, so the table keeps the first
                 // occurrence order.
-                if (ll.Contains(s1))
+                if (seen.Contains(s1))
                     continue;
                 else
                 {
                     values.Rows.Add("url", s1);
-                    ll.Add(s1);
+                    seen.Add(s1);
                 }
             }
 
@@ -123,7 +123,7 @@ namespace TELVENOR.Engine
           
 
 
-            var ll = new List<String>();
+            var seen = new List<String>();
             foreach (Match mm in rs)
             {
                 var s1 = "";
@@ -149,12 +149,12 @@ namespace TELVENOR.Engine
                 s1 = s1.Replace("src=\"", "");
                 s1 = s1.Replace("src='", "");
                 s1 = s1.Replace("url(","");
-                if (ll.Contains(s1))
+                if (seen.Contains(s1))
                     continue;
                 else
                 {
                     values.Rows.Add("img", s1);
-                    ll.Add(s1);
+                    seen.Add(s1);
                 }
             }
 
@@ -439,7 +439,7 @@ namespace TELVENOR.Engine
                         
                        var rs = Regex.Matches(DocumentText, regex);
 
-                        var ll = new List<String>();
+                        var seen = new List<String>();
                         var sb = new System.Text.StringBuilder();
                         foreach (Match mm in rs)
                         {
@@ -461,7 +461,7 @@ namespace TELVENOR.Engine
                             else
                                 continue;
 
-                            if (ll.Contains(s1))
+                            if (seen.Contains(s1))
                                 continue;
                             else
                             {
@@ -486,7 +486,7 @@ namespace TELVENOR.Engine
                                 // Each entry is the anchor text followed by the resolved address
                                 // on the next line.
                                 sb.Append(mm.Value.Split('>')[1].Split('<')[0] + "\r\n" + resultUrl + "\r\n");
-                                ll.Add(s1);
+                                seen.Add(s1);
                             }
                         }
 
