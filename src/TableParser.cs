@@ -24,9 +24,10 @@ namespace TELVENOR.Engine
                     // Each table starts without a pending label, so a label never pairs with a
                     // cell of a later table.
                     field = "";
-                    if (table.SelectNodes("tr|thead/tr|tbody/tr|tfoot/tr") != null)
+                    var rows = table.SelectNodes("tr|thead/tr|tbody/tr|tfoot/tr");
+                    if (rows != null)
                     {
-                        foreach (HtmlNode row in table.SelectNodes("tr|thead/tr|tbody/tr|tfoot/tr"))
+                        foreach (HtmlNode row in rows)
                         {
                             if(row.SelectNodes("th|td") != null)
                             {
